@@ -45,7 +45,7 @@ static class TesterSetup {
                 partial.Add(name);
             }
         } catch {
-            for (int i = partial.Count - 1; i >= 0; i--) { string name = partial[i]; string backup = Path.Combine(staging, name + ".previous"), destination = Path.Combine(root, name); try { if (File.Exists(backup)) File.Replace(backup, destination, null); else File.Delete(destination); } catch (IOException) { rollbackIncomplete = true; } }
+            for (int i = partial.Count - 1; i >= 0; i--) { string name = partial[i]; string backup = Path.Combine(staging, name + ".previous"), destination = Path.Combine(root, name); try { if (File.Exists(backup)) File.Replace(backup, destination, null); else File.Delete(destination); } catch { rollbackIncomplete = true; } }
             throw;
         } finally {
             if (!rollbackIncomplete) { foreach (string name in Names) { File.Delete(Path.Combine(staging, name)); File.Delete(Path.Combine(staging, name + ".previous")); } Directory.Delete(staging); }
