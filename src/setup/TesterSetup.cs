@@ -21,8 +21,7 @@ static class TesterSetup {
     static void RestoreBundledResources() {
         string archive = ProfileArchive(); if (!File.Exists(archive)) return;
         string data = Path.GetDirectoryName(archive), backup = Path.Combine(data, "data.zip.before-reinstall");
-        string[] paths = new[] { Path.GetDirectoryName(data), data, archive, backup };
-        foreach (string path in paths) if ((Directory.Exists(path) || File.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("A profile resource path is a link: " + path);
+        foreach (string path in new[] { Path.GetDirectoryName(data), data, archive, backup }) if ((Directory.Exists(path) || File.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("A profile resource path is a link: " + path);
         if (File.Exists(backup)) File.Replace(archive, backup, null);
         else File.Move(archive, backup);
     }
